@@ -294,10 +294,9 @@ namespace NinjaTrader.Gui.NinjaScript.EvtaZoInternal
                         Log("INFO", "Outside trading time, waiting...");
                     }
                     
-                    // Set to Count - 1 so the first Update where Count has grown past the startup
-                    // value counts as a new bar; the history scan already covered the bars loaded
-                    // here.
-                    LastProcessedBarCount = bars.Count - 1;
+                    // Set to Count so the first bar that closes after Start is the first one
+                    // processed; the history scan already covered the bars loaded here.
+                    LastProcessedBarCount = bars.Count;
                 }
                 
                 IsEnabled = true;
