@@ -33,12 +33,19 @@ namespace NinjaTrader.Cbi
     {
         private static readonly Dictionary<string, Instrument> instruments = new Dictionary<string, Instrument>();
         private readonly List<BarsRequest> liveRequests = new List<BarsRequest>();
+        private readonly List<Action> heldAnswers = new List<Action>();
 
         internal List<(DateTime Time, double Price)> Ticks { get; } = new List<(DateTime Time, double Price)>();
 
         public string FullName { get; private set; }
         public MasterInstrument MasterInstrument { get; } = new MasterInstrument();
         public event EventHandler<MarketDataEventArgs> MarketDataUpdate;
+
+        /// <summary>
+        /// The host answers a request once its history has loaded, which may be later than the call.
+        /// While this is true, requests wait for AnswerRequests; else each is answered at once.
+        /// </summary>
+        public bool HoldsRequests { get; set; }
 
         /// <summary>
         /// One instrument per name; null for an empty name.
@@ -67,9 +74,29 @@ namespace NinjaTrader.Cbi
             MarketDataUpdate?.Invoke(this, new MarketDataEventArgs(MarketDataType.Last, price));
         }
 
+        public void AnswerRequests()
+        {
+            foreach (Action answer in heldAnswers.ToArray())
+                answer();
+            heldAnswers.Clear();
+        }
+
+        internal void Answer(Action answer)
+        {
+            if (HoldsRequests)
+                heldAnswers.Add(answer);
+            else
+                answer();
+        }
+
         internal void AddLiveRequest(BarsRequest request)
         {
             liveRequests.Add(request);
+        }
+
+        internal void RemoveLiveRequest(BarsRequest request)
+        {
+            liveRequests.Remove(request);
         }
     }
 

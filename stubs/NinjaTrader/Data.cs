@@ -25,10 +25,11 @@ namespace NinjaTrader.Data
     {
     }
 
-    public class BarsRequest
+    public class BarsRequest : IDisposable
     {
         private readonly Instrument instrument;
         private readonly int barsBack;
+        private bool disposed;
 
         public BarsRequest(Instrument instrument, int barsBack)
         {
@@ -42,17 +43,28 @@ namespace NinjaTrader.Data
         public event EventHandler<BarsUpdateEventArgs> Update;
 
         /// <summary>
-        /// Builds the bars from the ticks handed so far and keeps the last barsBack of them (the last
-        /// one is the forming bar), answers, and stays live: each later tick updates the bars.
+        /// When the instrument answers: builds the bars from the ticks handed so far and keeps the last
+        /// barsBack of them (the last one is the forming bar), answers, and stays live until disposed:
+        /// each later tick updates the bars.
         /// </summary>
         public void Request(Action<BarsRequest, ErrorCode, string> callback)
         {
-            Bars = new Bars(BarsPeriod);
-            foreach (var tick in instrument.Ticks)
-                Bars.Add(tick.Time, tick.Price);
-            Bars.KeepLast(barsBack);
-            instrument.AddLiveRequest(this);
-            callback(this, ErrorCode.NoError, "");
+            instrument.Answer(() =>
+            {
+                Bars = new Bars(BarsPeriod);
+                foreach (var tick in instrument.Ticks)
+                    Bars.Add(tick.Time, tick.Price);
+                Bars.KeepLast(barsBack);
+                if (!disposed)
+                    instrument.AddLiveRequest(this);
+                callback(this, ErrorCode.NoError, "");
+            });
+        }
+
+        public void Dispose()
+        {
+            disposed = true;
+            instrument.RemoveLiveRequest(this);
         }
 
         internal void AddTick(DateTime time, double price)
