@@ -264,11 +264,13 @@ namespace NinjaTrader.Gui.NinjaScript.EvtaZoInternal
             barsRequest.TradingHours = Instrument.MasterInstrument.TradingHours;
             barsRequest.Update += OnBarsUpdate;
             
-            // The callback may run after Stop; it sets IsEnabled true and hooks the tick handler
+            // The callback may run after Stop or a later Start, when its request is no longer the
+            // engine's: it returns at once. Else it sets IsEnabled true and hooks the tick handler
             // regardless of bar count, so an engine is enabled even when fewer than 20 bars
             // loaded.
             barsRequest.Request((barsReq, errorCode, errorMessage) =>
             {
+                if (barsReq != barsRequest) return;
                 if (errorCode != ErrorCode.NoError)
                 {
                     Log("ERROR", $"BarsRequest failed: {errorMessage}");
@@ -311,8 +313,8 @@ namespace NinjaTrader.Gui.NinjaScript.EvtaZoInternal
         }
         
         /// <summary>
-        /// Unhooks tick and bar handlers and drops bars so late callbacks see IsEnabled false or
-        /// null bars and return.
+        /// Unhooks tick and bar handlers and drops the request and bars, so a late callback finds
+        /// its request gone and returns.
         /// </summary>
         public void Stop()
         {

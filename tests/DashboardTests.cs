@@ -117,6 +117,21 @@ public class EngineTests
         Assert.Equal(MarketPosition.Long, engine.CurrentPosition);
         Assert.Equal(logged, log.Count);
     }
+
+    [Fact]
+    public void StopBeforeTheHostAnswersKeepsTheEngineStopped()
+    {
+        Instrument instrument = History();
+        instrument.HoldsRequests = true;
+        HFT2TradingEngine engine = Start(instrument, isLong: true);
+        engine.Stop();
+        instrument.AnswerRequests();
+
+        Tick(instrument, 61, 101);
+        Assert.False(engine.IsEnabled);
+        Assert.Equal(MarketPosition.Flat, engine.CurrentPosition);
+        Assert.DoesNotContain(log, line => line.Contains("Data subscription active"));
+    }
 }
 
 public class MonitorAndLicenseTests
