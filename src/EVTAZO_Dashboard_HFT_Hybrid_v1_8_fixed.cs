@@ -313,8 +313,8 @@ namespace NinjaTrader.Gui.NinjaScript.EvtaZoInternal
         }
         
         /// <summary>
-        /// Unhooks tick and bar handlers and drops the request and bars, so a late callback finds
-        /// its request gone and returns.
+        /// Unhooks tick and bar handlers, disposes and drops the request and drops the bars, so a
+        /// late callback finds its request gone and returns.
         /// </summary>
         public void Stop()
         {
@@ -324,6 +324,7 @@ namespace NinjaTrader.Gui.NinjaScript.EvtaZoInternal
             if (barsRequest != null)
             {
                 barsRequest.Update -= OnBarsUpdate;
+                barsRequest.Dispose();
                 barsRequest = null;
             }
             bars = null;
@@ -803,6 +804,7 @@ namespace NinjaTrader.Gui.NinjaScript.EvtaZoInternal
             isRunning = false;
             for (int i = 0; i < 4; i++)
             {
+                barsRequests[i]?.Dispose();
                 barsRequests[i] = null;
                 barsData[i] = null;
                 States[i] = 0;
@@ -810,13 +812,14 @@ namespace NinjaTrader.Gui.NinjaScript.EvtaZoInternal
         }
         
         /// <summary>
-        /// Slots 0 to 3 each hold one timeframe. Re-setting a slot drops the old request reference
+        /// Slots 0 to 3 each hold one timeframe. Re-setting a slot disposes and drops the old request
         /// and resets its state to 0 until the new data arrives.
         /// </summary>
         public void SetSlot(int slot, BarsPeriodType type, int value)
         {
             if (slot < 0 || slot > 3 || Instrument == null || !isRunning) return;
             
+            barsRequests[slot]?.Dispose();
             barsRequests[slot] = null;
             barsData[slot] = null;
             States[slot] = 0;
