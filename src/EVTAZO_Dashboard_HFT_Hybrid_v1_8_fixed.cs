@@ -812,8 +812,8 @@ namespace NinjaTrader.Gui.NinjaScript.EvtaZoInternal
         }
         
         /// <summary>
-        /// Slots 0 to 3 each hold one timeframe. Re-setting a slot disposes and drops the old request
-        /// and resets its state to 0 until the new data arrives.
+        /// Slots 0 to 3 each hold one timeframe. Re-setting a slot disposes and drops the old request,
+        /// whose late callback then returns, and resets its state to 0 until the new data arrives.
         /// </summary>
         public void SetSlot(int slot, BarsPeriodType type, int value)
         {
@@ -843,7 +843,7 @@ namespace NinjaTrader.Gui.NinjaScript.EvtaZoInternal
             barsRequests[slot] = br;
             br.Request((barsReq, errorCode, errorMessage) =>
             {
-                if (errorCode != ErrorCode.NoError) return;
+                if (barsRequests[s] != barsReq || errorCode != ErrorCode.NoError) return;
                 barsData[s] = barsReq.Bars;
                 
                 if (barsData[s] != null && barsData[s].Count >= 20)
