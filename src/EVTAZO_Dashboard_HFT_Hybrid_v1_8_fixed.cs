@@ -452,8 +452,9 @@ namespace NinjaTrader.Gui.NinjaScript.EvtaZoInternal
                 lowestLow = Math.Min(lowestLow, Math.Min(barOpen, barClose));
             }
             double range = highestHigh - lowestLow;
-            // Nine flat bodies give range 0; returning 0 avoids dividing by zero.
-            if (range == 0) return 0;
+            // Nine flat bodies at one price give range 0; returning 50, between the bands, avoids
+            // dividing by zero and reads as no dot.
+            if (range == 0) return 50;
             double c = bars.GetClose(idx);
             double vproR = 100 - ((highestHigh - c) / range * 100);
             return vproR;
