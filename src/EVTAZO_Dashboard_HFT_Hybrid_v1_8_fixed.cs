@@ -123,11 +123,10 @@ namespace NinjaTrader.Gui.NinjaScript.EvtaZoInternal
     public class EvtaZoHFT2InternalWindow : NTWindow, IWorkspacePersistence
     {
         /// <summary>
-        /// Static, so every instance of this window shares one workspace name and saved element;
-        /// the last Save or Restore wins.
+        /// Each window has a workspace name and saved element of its own.
         /// </summary>
-        private static string WSName = "";
-        private static XElement WSElement = null;
+        private string WSName = "";
+        private XElement WSElement = null;
         public WorkspaceOptions WorkspaceOptions { get; set; }
         
         public EvtaZoHFT2InternalWindow()
@@ -156,8 +155,8 @@ namespace NinjaTrader.Gui.NinjaScript.EvtaZoInternal
             {
                 if (WorkspaceOptions == null)
                 {
-                    // Name is made once per session and reused, so reopened windows register under
-                    // the same workspace entry.
+                    // Name is made once per window, so each window registers under its own
+                    // workspace entry.
                     if (WSName == "")
                         WSName = "TOPHFT2I-" + Guid.NewGuid().ToString("N");
                     WorkspaceOptions = new WorkspaceOptions(WSName, this);
