@@ -441,21 +441,21 @@ namespace NinjaTrader.Gui.NinjaScript.EvtaZoInternal
             // Returns 0 when fewer than VProR_Length bars precede idx or idx is out of range. A 0
             // reads as below LowBand, so an early window can register a red crossing.
             if (bars == null || idx < VProR_Length || idx >= bars.Count) return 0;
-            double highestHigh = double.MinValue, lowestLow = double.MaxValue;
+            double highestBody = double.MinValue, lowestBody = double.MaxValue;
             for (int j = 0; j < VProR_Length; j++)
             {
                 int barIdx = idx - j;
                 if (barIdx < 0) break;
                 double barOpen = bars.GetOpen(barIdx), barClose = bars.GetClose(barIdx);
-                highestHigh = Math.Max(highestHigh, Math.Max(barOpen, barClose));
-                lowestLow = Math.Min(lowestLow, Math.Min(barOpen, barClose));
+                highestBody = Math.Max(highestBody, Math.Max(barOpen, barClose));
+                lowestBody = Math.Min(lowestBody, Math.Min(barOpen, barClose));
             }
-            double range = highestHigh - lowestLow;
+            double range = highestBody - lowestBody;
             // Nine flat bodies at one price give range 0; returning 50, between the bands, avoids
             // dividing by zero and reads as no dot.
             if (range == 0) return 50;
             double c = bars.GetClose(idx);
-            double vproR = 100 - ((highestHigh - c) / range * 100);
+            double vproR = 100 - ((highestBody - c) / range * 100);
             return vproR;
         }
         
