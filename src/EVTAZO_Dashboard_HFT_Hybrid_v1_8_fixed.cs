@@ -868,9 +868,9 @@ namespace NinjaTrader.Gui.NinjaScript.EvtaZoInternal
             double emaP2 = CalculateEMA(b, idx, Period2, false);
             double emaP3 = CalculateEMA(b, idx, Period3, true);
             
-            double topebandEMA = Math.Max(Math.Max(emaP1, emaP2), emaP3);
-            double bottomebandEMA = Math.Min(Math.Min(emaP1, emaP2), emaP3);
-            double bandsEMA = topebandEMA - bottomebandEMA;
+            double topBandEMA = Math.Max(Math.Max(emaP1, emaP2), emaP3);
+            double bottomBandEMA = Math.Min(Math.Min(emaP1, emaP2), emaP3);
+            double bandsEMA = topBandEMA - bottomBandEMA;
             
             double atr = CalculateATR(b, idx, 14);
             double pipsMinSep = atr * (PipsMinSepPercent / 100.0);
