@@ -111,7 +111,7 @@ namespace NinjaTrader.Gui.NinjaScript.EvtaZoInternal
 			return new EvtaZoHFT2InternalWindow();
 		}
 
-		public NTTabPage CreateTabPage(string typeName, bool isTrue)
+		public NTTabPage CreateTabPage(string typeName, bool isNewWindow)
 		{
 			// Called when a new tab page is needed, e.g. when a tab is dragged to create a new window.
 			return new EvtaZoHFT2InternalTab();

@@ -78,7 +78,7 @@ namespace NinjaTrader.Gui.Tools
     public interface INTTabFactory
     {
         NTWindow CreateParentWindow();
-        NTTabPage CreateTabPage(string typeName, bool isTrue);
+        NTTabPage CreateTabPage(string typeName, bool isNewWindow);
     }
 
     public abstract class NTTabPage : UserControl
