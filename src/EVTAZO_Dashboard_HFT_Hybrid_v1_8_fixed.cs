@@ -827,29 +827,27 @@ namespace NinjaTrader.Gui.NinjaScript.EvtaZoInternal
             BarsRequest br = new BarsRequest(Instrument, 500);
             br.BarsPeriod = new BarsPeriod { BarsPeriodType = type, Value = value };
             br.TradingHours = Instrument.MasterInstrument.TradingHours;
-            // Copy of slot captured by the closures so each handler writes only its own slot.
-            int s = slot;
             br.Update += (sender, e) =>
             {
                 if (!isRunning) return;
-                Bars b = barsData[s];
+                Bars b = barsData[slot];
                 // The update handler uses the forming bar (Count - 1), unlike the engine, so the
                 // state can change intrabar.
                 if (b == null || b.Count < 20) return;
                 int idx = b.Count - 1;
-                States[s] = CalculateState(b, idx);
+                States[slot] = CalculateState(b, idx);
             };
             
             barsRequests[slot] = br;
             br.Request((barsReq, errorCode, errorMessage) =>
             {
-                if (barsRequests[s] != barsReq || errorCode != ErrorCode.NoError) return;
-                barsData[s] = barsReq.Bars;
+                if (barsRequests[slot] != barsReq || errorCode != ErrorCode.NoError) return;
+                barsData[slot] = barsReq.Bars;
                 
-                if (barsData[s] != null && barsData[s].Count >= 20)
+                if (barsData[slot] != null && barsData[slot].Count >= 20)
                 {
-                    int idx = barsData[s].Count - 1;
-                    States[s] = CalculateState(barsData[s], idx);
+                    int idx = barsData[slot].Count - 1;
+                    States[slot] = CalculateState(barsData[slot], idx);
                 }
             });
         }
